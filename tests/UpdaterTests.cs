@@ -14,14 +14,14 @@ namespace StreamCut.Updater.Tests;
 
 public class UpdaterTests
 {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), $"updater-test-{Guid.NewGuid():N}");
     private readonly string _target;
     private readonly string _package;
 
     public UpdaterTests()
     {
-        _target = Path.Combine(_folder, "target");
-        _package = Path.Combine(_folder, "update.zip");
+        var folder = Path.Combine(Path.GetTempPath(), $"updater-test-{Guid.NewGuid():N}");
+        _target = Path.Combine(folder, "target");
+        _package = Path.Combine(folder, "update.zip");
         Directory.CreateDirectory(_target);
     }
 
