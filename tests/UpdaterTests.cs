@@ -82,6 +82,24 @@ public class UpdaterTests
         Assert.False(File.Exists(_package));
     }
 
+    [Fact]
+    public void FailsWhenTheProgramDoesNotExit()
+    {
+        File.WriteAllText(Path.Combine(_target, "data.bin"), "old");
+        WriteZip(("data.bin", "new"));
+        using var program = Process.Start("sleep", "60")!;
+        try
+        {
+            Assert.Equal("更新失败：等待软件退出超时，请关闭软件后重试。", RunUpdater("--pid", program.Id.ToString(), "--package", _package, "--target", _target, "--exe", "app"));
+        }
+        finally
+        {
+            program.Kill();
+        }
+
+        Assert.Equal("old", File.ReadAllText(Path.Combine(_target, "data.bin")));
+    }
+
     [Theory]
     [InlineData("package")]
     [InlineData("target")]

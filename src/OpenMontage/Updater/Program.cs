@@ -242,14 +242,20 @@ internal sealed class UpdateForm : Form
             return;
         }
 
+        var exited = true;
         try
         {
             using var process = Process.GetProcessById(_arguments.ProcessId);
-            process.WaitForExit(30000);
+            exited = process.WaitForExit(30000);
         }
         catch
         {
             // 主程序可能已经退出。
+        }
+
+        if (!exited)
+        {
+            throw new TimeoutException("等待软件退出超时，请关闭软件后重试。");
         }
     }
 
